@@ -182,6 +182,12 @@ namespace tfcSocket
             pIX = 0;
         }
 
+        // El gestor publicat viu tant com el programa (sense lease de Remoting)
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
         #endregion  [TFCMANAGER LIFE]
 
         #region [TFCMANAGER UTILITIES]
@@ -293,9 +299,9 @@ namespace tfcSocket
             evenBytes[7] = 0x21;
 
             byte[] cadenaToSend = Encoding.ASCII.GetBytes(sxml);
-            for (int i = 0; i < cadenaToSend.GetUpperBound(0); i++)
+            for (int i = 0; i < cadenaToSend.Length; i++)
                 evenBytes[i + 8] = cadenaToSend[i];
-            for (int i = cadenaToSend.GetUpperBound(0); i < 80; i++)
+            for (int i = cadenaToSend.Length; i < 80; i++)
                 evenBytes[i + 8] = 0;
 
             int result=0;
