@@ -50,7 +50,16 @@ namespace tfcSocket
             if (edtIP.Text == "") return;
             if (edtPort.Text == "") return;
 
-            pManager.connectSF(edtIP.Text, Convert.ToInt32(edtPort.Text));
+            try
+            {
+                pManager.connectSF(edtIP.Text, Convert.ToInt32(edtPort.Text));
+            }
+            catch (FormatException ex)
+            {
+                // IP o port mal escrits: no es connecta
+                addTextLog("Error: " + ex.Message);
+                return;
+            }
             btnConectar.Enabled = false;
             btnDesconectar.Enabled = true;
         }

@@ -55,7 +55,7 @@ namespace tfcSocket
         {
             pId = msg.From;
             pTipus = (enTFCmessageType)msg.Type;
-            pDades = msg.Data.ToString();
+            pDades = msg.Data;
             pMoment = DateTime.Now;
         }
 
@@ -246,6 +246,8 @@ namespace tfcSocket
         {
             IPEndPoint ipep = new IPEndPoint(IPAddress.Parse(ip), port); 
             thReceive = new Thread(new ParameterizedThreadStart(readSocket));
+            // En segon pla: tancar la finestra acaba el programa encara que estigui connectat
+            thReceive.IsBackground = true;
             thReceive.Start(ipep);           
         }
 
@@ -284,7 +286,8 @@ namespace tfcSocket
 
         protected void sendPending(Socket socket)
         {
-            string sxml = cTFCmanager.ObjToXml(pending);
+            TFCMSG msg = pending;
+            string sxml = cTFCmanager.ObjToXml(msg);
 
             byte[] evenBytes = new byte[8 + 80];
             byte[] oddBytes = new byte[1];
@@ -308,7 +311,8 @@ namespace tfcSocket
             result = socket.Send(oddBytes);
             result = socket.Send(evenBytes);
 
-            pending = null;
+            // Només es buida si no s'ha demanat una altra acció mentre s'enviava
+            Interlocked.CompareExchange(ref pending, null, msg);
         }
 
         protected void readSocket(Object ip)
@@ -324,11 +328,11 @@ namespace tfcSocket
             // Crear el socket. 
             Socket sock = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-            // Connectar el servidor.
-            sock.Connect((IPEndPoint)ip);
-            
             try
             {
+                // Connectar el servidor.
+                sock.Connect((IPEndPoint)ip);
+
                 // Rebre la capçalera del servidor
                 result = 0;
 
@@ -348,6 +352,9 @@ namespace tfcSocket
                     {
                         Thread.Sleep(50);
                         if (pending != null) sendPending(sock);
+                        // Si el forwarder ha tancat la connexió no hi haurà mai dades
+                        if (sock.Poll(0, SelectMode.SelectRead) && sock.Available == 0)
+                            throw new SocketException((int)SocketError.ConnectionReset);
                     }
 
                     // Descobrir el número de bytes dels propers missatges
@@ -356,8 +363,14 @@ namespace tfcSocket
                     if (bBytes[0] > 0)
                     {
 
-                        // Rebre els bytes restants
-                        result = sock.Receive(bInfo, (int)bBytes[0], SocketFlags.None);
+                        // Rebre els bytes restants, que poden arribar en diversos segments
+                        result = 0;
+                        while (result < bBytes[0])
+                        {
+                            int rebuts = sock.Receive(bInfo, result, (int)bBytes[0] - result, SocketFlags.None);
+                            if (rebuts == 0) throw new SocketException((int)SocketError.ConnectionReset);
+                            result += rebuts;
+                        }
 
                         // A partir dels Bytes 8 fins al final tenim el XML
                         byte[] xmlbytes = new byte[result - 8];
@@ -385,10 +398,10 @@ namespace tfcSocket
             }
             catch (Exception ex)
             {
-                if (ex is ThreadAbortException)
-                {
-                    sock.Close();
-                }
+                sock.Close();
+                // Desconnectar avorta el fil; qualsevol altre error es mostra al log
+                if (!(ex is ThreadAbortException))
+                    Program.pFormSocket.logText("Error: " + ex.Message);
             }
 
         }

@@ -3,7 +3,11 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace tfcSocket.Tests
@@ -141,6 +145,76 @@ namespace tfcSocket.Tests
             {
                 Disconnect();
             }
+        }
+
+        // Un forwarder dins del test, per a enviar el que el stand-in no envia
+        private static TcpListener Forwarder()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            return server;
+        }
+
+        private static int Port(TcpListener server)
+        {
+            return ((IPEndPoint)server.LocalEndpoint).Port;
+        }
+
+        [Fact]
+        public void Reader_JoinsSegmentedPacketAndLogsLostConnection()
+        {
+            TcpListener server = Forwarder();
+            try
+            {
+                fx.Connect("127.0.0.1", Port(server).ToString());
+                using (TcpClient client = server.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    stream.Write(new byte[] { (byte)'U', (byte)' ' }, 0, 2);
+                    stream.Read(new byte[2], 0, 2);
+                    byte[] xml = Encoding.ASCII.GetBytes(pLectures[0]);
+                    stream.Write(new byte[] { (byte)(8 + xml.Length), 0, 0xff, 0xff, 0, 0, 0x50, 0, 0x21 }, 0, 9);
+                    Thread.Sleep(300);
+                    stream.Write(xml, 0, xml.Length);
+                    Assert.True(cProgramFixture.Wait(() => fx.Log().Any(l => l.EndsWith(": " + pLectures[0]))));
+                }
+                Assert.True(cProgramFixture.Wait(() => fx.Log().Last().Contains(": Error: ")));
+            }
+            finally
+            {
+                fx.Click("btnDesconectar");
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void Connect_RefusedLogsErrorAndProgramGoesOn()
+        {
+            TcpListener server = Forwarder();
+            server.Stop();
+            fx.Click("btnLimpiar");
+            try
+            {
+                fx.Connect("127.0.0.1", Port(server).ToString());
+                Assert.True(cProgramFixture.Wait(() => fx.Log().Length == 1));
+                Assert.Contains(": Error: ", fx.Log()[0]);
+            }
+            finally
+            {
+                fx.Click("btnDesconectar");
+            }
+        }
+
+        [Fact]
+        public void Reader_DoesNotKeepProgramAliveAfterWindowCloses()
+        {
+            TcpListener server = Forwarder();
+            cTFCmanager manager = new cTFCmanager();
+            manager.connectSF("127.0.0.1", Port(server));
+            Thread lector = (Thread)typeof(cTFCmanager).GetField("thReceive", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+            Assert.True(lector.IsBackground);
+            manager.disconnectSF();
+            server.Stop();
         }
 
         [Fact]
