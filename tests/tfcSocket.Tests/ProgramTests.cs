@@ -3,7 +3,6 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -147,26 +146,13 @@ namespace tfcSocket.Tests
             }
         }
 
-        // Un forwarder dins del test, per a enviar el que el stand-in no envia
-        private static TcpListener Forwarder()
-        {
-            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
-            server.Start();
-            return server;
-        }
-
-        private static int Port(TcpListener server)
-        {
-            return ((IPEndPoint)server.LocalEndpoint).Port;
-        }
-
         [Fact]
         public void Reader_JoinsSegmentedPacketAndLogsLostConnection()
         {
-            TcpListener server = Forwarder();
+            TcpListener server = cProgramFixture.Forwarder();
             try
             {
-                fx.Connect("127.0.0.1", Port(server).ToString());
+                fx.Connect("127.0.0.1", cProgramFixture.Port(server).ToString());
                 using (TcpClient client = server.AcceptTcpClient())
                 {
                     NetworkStream stream = client.GetStream();
@@ -190,12 +176,12 @@ namespace tfcSocket.Tests
         [Fact]
         public void Connect_RefusedLogsErrorAndProgramGoesOn()
         {
-            TcpListener server = Forwarder();
+            TcpListener server = cProgramFixture.Forwarder();
             server.Stop();
             fx.Click("btnLimpiar");
             try
             {
-                fx.Connect("127.0.0.1", Port(server).ToString());
+                fx.Connect("127.0.0.1", cProgramFixture.Port(server).ToString());
                 Assert.True(cProgramFixture.Wait(() => fx.Log().Length == 1));
                 Assert.Contains(": Error: ", fx.Log()[0]);
             }
@@ -208,9 +194,9 @@ namespace tfcSocket.Tests
         [Fact]
         public void Reader_DoesNotKeepProgramAliveAfterWindowCloses()
         {
-            TcpListener server = Forwarder();
+            TcpListener server = cProgramFixture.Forwarder();
             cTFCmanager manager = new cTFCmanager();
-            manager.connectSF("127.0.0.1", Port(server));
+            manager.connectSF("127.0.0.1", cProgramFixture.Port(server));
             Thread lector = (Thread)typeof(cTFCmanager).GetField("thReceive", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
             Assert.True(lector.IsBackground);
             manager.disconnectSF();

@@ -72,9 +72,8 @@ namespace tfcSocket.Tests
             while (!File.Exists(Path.Combine(Arrel, "tfcSocket.slnx")))
                 Arrel = Path.GetDirectoryName(Arrel.TrimEnd(Path.DirectorySeparatorChar));
 
-            TcpListener lliure = new TcpListener(IPAddress.Loopback, 0);
-            lliure.Start();
-            SFport = ((IPEndPoint)lliure.LocalEndpoint).Port;
+            TcpListener lliure = Forwarder();
+            SFport = Port(lliure);
             lliure.Stop();
             SqlServer = new cStub(Arrel, "SqlServer", "src/TFC.sql", pDB);
             SerialForwarder = new cStub(Arrel, "SerialForwarder", SFport.ToString(), "stubs/SerialForwarder/lectures.txt");
@@ -94,6 +93,19 @@ namespace tfcSocket.Tests
                 Form = (frmSocket)program.GetField("pFormSocket").GetValue(null);
                 return Form != null && Form.IsHandleCreated && Form.Visible;
             }));
+        }
+
+        // Un forwarder dins del test, en un port lliure, per a enviar el que el stand-in no envia
+        public static TcpListener Forwarder()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            return server;
+        }
+
+        public static int Port(TcpListener server)
+        {
+            return ((IPEndPoint)server.LocalEndpoint).Port;
         }
 
         public static bool Wait(Func<bool> condicio, int segons = 20)
