@@ -29,8 +29,8 @@ namespace tfcSocket
         private void InitializeComponent()
         {
             this.edtIP = new System.Windows.Forms.TextBox();
-            this.lblForm00 = new System.Windows.Forms.Label();
-            this.lblForm01 = new System.Windows.Forms.Label();
+            this.lblIP = new System.Windows.Forms.Label();
+            this.lblPort = new System.Windows.Forms.Label();
             this.edtPort = new System.Windows.Forms.TextBox();
             this.btnConectar = new System.Windows.Forms.Button();
             this.btnDesconectar = new System.Windows.Forms.Button();
@@ -48,23 +48,23 @@ namespace tfcSocket
             this.edtIP.TabIndex = 0;
             this.edtIP.Text = "172.26.0.41";
             // 
-            // lblForm00
+            // lblIP
             // 
-            this.lblForm00.AutoSize = true;
-            this.lblForm00.Location = new System.Drawing.Point(9, 19);
-            this.lblForm00.Name = "lblForm00";
-            this.lblForm00.Size = new System.Drawing.Size(48, 13);
-            this.lblForm00.TabIndex = 1;
-            this.lblForm00.Text = "IP Host :";
+            this.lblIP.AutoSize = true;
+            this.lblIP.Location = new System.Drawing.Point(9, 19);
+            this.lblIP.Name = "lblIP";
+            this.lblIP.Size = new System.Drawing.Size(48, 13);
+            this.lblIP.TabIndex = 1;
+            this.lblIP.Text = "IP Host :";
             // 
-            // lblForm01
+            // lblPort
             // 
-            this.lblForm01.AutoSize = true;
-            this.lblForm01.Location = new System.Drawing.Point(9, 45);
-            this.lblForm01.Name = "lblForm01";
-            this.lblForm01.Size = new System.Drawing.Size(32, 13);
-            this.lblForm01.TabIndex = 3;
-            this.lblForm01.Text = "Port :";
+            this.lblPort.AutoSize = true;
+            this.lblPort.Location = new System.Drawing.Point(9, 45);
+            this.lblPort.Name = "lblPort";
+            this.lblPort.Size = new System.Drawing.Size(32, 13);
+            this.lblPort.TabIndex = 3;
+            this.lblPort.Text = "Port :";
             // 
             // edtPort
             // 
@@ -144,9 +144,9 @@ namespace tfcSocket
             this.Controls.Add(this.lbxLog);
             this.Controls.Add(this.btnDesconectar);
             this.Controls.Add(this.btnConectar);
-            this.Controls.Add(this.lblForm01);
+            this.Controls.Add(this.lblPort);
             this.Controls.Add(this.edtPort);
-            this.Controls.Add(this.lblForm00);
+            this.Controls.Add(this.lblIP);
             this.Controls.Add(this.edtIP);
             this.Name = "frmSocket";
             this.Text = "TFC Sockets";

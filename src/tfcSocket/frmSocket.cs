@@ -14,8 +14,8 @@ namespace tfcSocket
 
         private cTFCmanager pManager;
         private System.Windows.Forms.TextBox edtIP;
-        private System.Windows.Forms.Label lblForm00;
-        private System.Windows.Forms.Label lblForm01;
+        private System.Windows.Forms.Label lblIP;
+        private System.Windows.Forms.Label lblPort;
         private System.Windows.Forms.TextBox edtPort;
         private System.Windows.Forms.Button btnConectar;
         private System.Windows.Forms.Button btnDesconectar;
