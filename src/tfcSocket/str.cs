@@ -289,27 +289,27 @@ namespace tfcSocket
             TFCMSG msg = pending;
             string sxml = cTFCmanager.ObjToXml(msg);
 
-            byte[] evenBytes = new byte[8 + 80];
-            byte[] oddBytes = new byte[1];
-            oddBytes[0] = Convert.ToByte(8 + 80);
-            evenBytes[0] = 0x00;
-            evenBytes[1] = 0xff;
-            evenBytes[2] = 0xff;
-            evenBytes[3] = 0x00;
-            evenBytes[4] = 0x00;
-            evenBytes[5] = 0x50;
-            evenBytes[6] = 0x00;
-            evenBytes[7] = 0x21;
+            byte[] bInfo = new byte[8 + 80];
+            byte[] bBytes = new byte[1];
+            bBytes[0] = Convert.ToByte(8 + 80);
+            bInfo[0] = 0x00;
+            bInfo[1] = 0xff;
+            bInfo[2] = 0xff;
+            bInfo[3] = 0x00;
+            bInfo[4] = 0x00;
+            bInfo[5] = 0x50;
+            bInfo[6] = 0x00;
+            bInfo[7] = 0x21;
 
             byte[] cadenaToSend = Encoding.ASCII.GetBytes(sxml);
             for (int i = 0; i < cadenaToSend.Length; i++)
-                evenBytes[i + 8] = cadenaToSend[i];
+                bInfo[i + 8] = cadenaToSend[i];
             for (int i = cadenaToSend.Length; i < 80; i++)
-                evenBytes[i + 8] = 0;
+                bInfo[i + 8] = 0;
 
             int result=0;
-            result = socket.Send(oddBytes);
-            result = socket.Send(evenBytes);
+            result = socket.Send(bBytes);
+            result = socket.Send(bInfo);
 
             // Només es buida si no s'ha demanat una altra acció mentre s'enviava
             Interlocked.CompareExchange(ref pending, null, msg);
