@@ -24,7 +24,7 @@ namespace tfcSocket
         {
             String query = "INSERT INTO Missatges(DataHora,Origen,Desti,Tipus,Dades) VALUES({0},{1},{2},{3},@Dades)";
             string query2 = string.Format(query, DateTime.Now.ToString("yyyyMMddHHmmss"),From,To,Type);
-            return cDB.Execute(query2, new SqlParameter("@Dades", (object)Data ?? string.Empty));
+            return cDB.Execute(query2, new SqlParameter("@Dades", Data ?? string.Empty));
         }
     }
 
@@ -114,8 +114,7 @@ namespace tfcSocket
             {
                 pCount++;
                 pLastMessage = value;
-                cLectura l = new cLectura(value);
-                pLectures[pIX] = l;
+                pLectures[pIX] = new cLectura(value);
                 if ((++pIX) >= 100) pIX = 0;
             }
         }
@@ -307,9 +306,8 @@ namespace tfcSocket
             for (int i = cadenaToSend.Length; i < 80; i++)
                 bInfo[i + 8] = 0;
 
-            int result=0;
-            result = socket.Send(bBytes);
-            result = socket.Send(bInfo);
+            socket.Send(bBytes);
+            socket.Send(bInfo);
 
             // Només es buida si no s'ha demanat una altra acció mentre s'enviava
             Interlocked.CompareExchange(ref pending, null, msg);
@@ -367,7 +365,7 @@ namespace tfcSocket
                         result = 0;
                         while (result < bBytes[0])
                         {
-                            int rebuts = sock.Receive(bInfo, result, (int)bBytes[0] - result, SocketFlags.None);
+                            int rebuts = sock.Receive(bInfo, result, bBytes[0] - result, SocketFlags.None);
                             if (rebuts == 0) throw new SocketException((int)SocketError.ConnectionReset);
                             result += rebuts;
                         }

@@ -133,7 +133,7 @@ namespace tfcSocket.Tests
                     string linia = fx.SerialForwarder.WaitLine(mark, l => l.StartsWith("Rebut"));
                     Assert.StartsWith("Rebut 88 bytes [00-FF-FF-00-00-50-00-21]: ", linia);
                     TFCMSG msg = cTFCmanager.XmlToObj(Encoding.ASCII.GetBytes(linia.Substring(linia.IndexOf("]: ") + 3)));
-                    int tipus = boto == "btnAccion1" ? 2005 : 2007;
+                    int tipus = (int)(boto == "btnAccion1" ? enTFCmessageType.MSG_DO_ACTION_1 : enTFCmessageType.MSG_DO_ACTION_2);
                     Assert.Equal(tipus, msg.Type);
                     Assert.Equal(1, msg.To);
                     string resposta = "<TFCMSG><From>1</From><To>999</To><Type>" + (tipus + 1) + "</Type><Data>0</Data></TFCMSG>";
