@@ -163,11 +163,11 @@ namespace tfcSocket
         public static TFCMSG XmlToObj(byte[] xml)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(TFCMSG));
-            MemoryStream sb = new MemoryStream();
-            sb.Write(xml, 0, xml.Length);
-            sb.Position = 0;
-            TFCMSG obj = (TFCMSG)serializer.Deserialize(sb);
-            sb.Close();
+            MemoryStream ms = new MemoryStream();
+            ms.Write(xml, 0, xml.Length);
+            ms.Position = 0;
+            TFCMSG obj = (TFCMSG)serializer.Deserialize(ms);
+            ms.Close();
             return obj;
         }
 
@@ -231,13 +231,13 @@ namespace tfcSocket
             return getStation(id, false);
         }
 
-        public void processMessage(TFCMSG msg, string check)
+        public void processMessage(TFCMSG msg, string xml)
         {
             cStation st = getStation(msg.From, true);
             if (st != null)
             {
                 st.LastMessage = msg;
-                st.LastXML = check;
+                st.LastXML = xml;
             }
         }
 
